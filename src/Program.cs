@@ -21,7 +21,7 @@ namespace SAConv
                     return string.Format(Strings.Info_FileInfo, Path.GetFileName(file), string.Format(_format, formatInfo.Description, fps));
                 });
 
-            System.Console.WriteLine(string.Format(Strings.Info_Converting, fileDescriptionFps(options.Src, options.SrcSubtitlesInfo, options.SrcFps), fileDescriptionFps(options.Dst, options.DstSubtitlesInfo, options.DstFps)));
+            System.Console.WriteLine(string.Format(Strings.Info_Converting, fileDescriptionFps(options.Src, options.SrcSubtitlesInfo.FormatInfo, options.SrcFps), fileDescriptionFps(options.Dst, options.DstSubtitlesInfo.FormatInfo, options.DstFps)));
         }
 
         [STAThread]

@@ -56,7 +56,7 @@ namespace SAConv.CommandLine
                 File.SetAttributes(file, FileAttributes.Normal);
 
             using (var sw = new StreamWriter(file, false))
-                sw.WriteLine(string.Format(Strings.Info_AvailSubFormats, Environment.NewLine, Parser.ApplicationName, SubtitleAPI.NET.Subtitles.Formats.ToStringsTable().AsTextTable('|')));
+                sw.WriteLine(string.Format(Strings.Info_AvailSubFormats, Environment.NewLine, Environment.NewLine, SubtitleAPI.NET.Subtitles.Formats.ToStringsTable().AsTextTable('|')));
         }
 
         public static void DisplayError(string message)
