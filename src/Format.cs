@@ -12,38 +12,38 @@ namespace SAConv
         /// first row is the header: its column count fixes the table width, and an empty line
         /// follows it.
         /// </summary>
-        public static string AsTextTable(this IEnumerable<string> result, char chSeparator)
+        public static string AsTextTable(this IEnumerable<string> rows, char chSeparator)
         {
             var totalLen = 0;
             // The header is split with empty entries removed, but data rows are not, so an empty
             // cell in a data row keeps its column position.
-            var sublists = new List<IEnumerable<string>>(result.Count())
+            var sublists = new List<IEnumerable<string>>(rows.Count())
             {
-                result.First().Split(new[]
+                rows.First().Split(new[]
                 {
                     chSeparator
                 }, StringSplitOptions.RemoveEmptyEntries)
             };
-            var sublistLength = new int[sublists[0].Count()];
+            var columnWidths = new int[sublists[0].Count()];
 
-            for (int i = 0; i < sublistLength.Length; i++)
-                sublistLength[i] = (sublists[0].ElementAt(i) ?? "").Length;
+            for (int i = 0; i < columnWidths.Length; i++)
+                columnWidths[i] = (sublists[0].ElementAt(i) ?? "").Length;
 
-            for (int i = 1; i < result.Count(); i++)
+            for (int i = 1; i < rows.Count(); i++)
             {
-                sublists.Add(result.ElementAt(i).Split(new[]
+                sublists.Add(rows.ElementAt(i).Split(new[]
                 {
                     chSeparator
                 }));
 
                 var len = sublists[i].Count();
 
-                for (int j = 0; j < sublistLength.Length && j < len; j++)
+                for (int j = 0; j < columnWidths.Length && j < len; j++)
                 {
                     var strLen = sublists[i].ElementAt(j).Length;
 
-                    if (sublistLength[j] < strLen)
-                        sublistLength[j] = strLen;
+                    if (columnWidths[j] < strLen)
+                        columnWidths[j] = strLen;
 
                     totalLen += strLen;
                 }
@@ -51,8 +51,8 @@ namespace SAConv
 
             // Converts each width from characters to tab stops. For example, a widest cell of 13
             // characters gives 13/8+1 = 2 tabs.
-            for (int i = 0; i < sublistLength.Length; i++)
-                sublistLength[i] = sublistLength[i] / 8 + 1;
+            for (int i = 0; i < columnWidths.Length; i++)
+                columnWidths[i] = columnWidths[i] / 8 + 1;
 
             var sb = new StringBuilder((int)(totalLen * 1.2));
 
@@ -60,15 +60,15 @@ namespace SAConv
             {
                 var sublist = sublists[i];
 
-                for (int j = 0; j < sublistLength.Length && j < sublist.Count(); j++)
+                for (int j = 0; j < columnWidths.Length && j < sublist.Count(); j++)
                 {
-                    var strLen = sublist.ElementAt(j).Length / 8;
+                    var cellTabs = sublist.ElementAt(j).Length / 8;
                     sb.Append(sublist.ElementAt(j));
 
                     // No tabs go after the last column. A cell that is shorter than the column
                     // still gets at least one tab, because the widths above were rounded up.
-                    if (j != sublistLength.Length - 1)
-                        sb.Append('\t', sublistLength[j] - strLen);
+                    if (j != columnWidths.Length - 1)
+                        sb.Append('\t', columnWidths[j] - cellTabs);
                 }
 
                 sb.Append(Environment.NewLine);
